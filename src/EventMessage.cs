@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Xml;
 using Minerex.Financial.Core.Logging.Common;
 using Finisar.SQLite;
 
@@ -157,6 +158,35 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
                 cmd.ExecuteNonQuery();
             }
         }
+		
+		public static EventMessage Parse(XmlElement elem)
+		{
+			EventMessage msg = new EventMessage();
+
+			msg.MessageId = new Guid(elem.GetAttribute(MessageIdAttr));
+			msg.EventCode = elem.GetAttribute(EventCodeAttr);
+			string category = elem.GetAttribute(CategoryAttr);
+			if (category.StartsWith(CategoryHexPrefix))
+				category = category.Substring(CategoryHexPrefix.Length);
+			msg.Category = uint.Parse(category, NumberStyles.AllowHexSpecifier, NumberFormatInfo.InvariantInfo);
+			msg.StartTime = ParseTime(elem.GetAttribute(StartTimeAttr), "Invalid start time found in event message");
+			msg.ProcessId = elem.GetAttribute(ProcessIdAttr);
+			msg.TransactionId = new Guid(elem.GetAttribute(TransactionIdAttr));
+
+			// a missing attribute is read as an empty string
+			if (elem.GetAttribute(PreviousIdAttr).Length > 0)
+				msg.PreviousId = new Guid(elem.GetAttribute(PreviousIdAttr));
+			if (elem.GetAttribute(EndTimeAttr).Length > 0)
+				msg.EndTime = ParseTime(elem.GetAttribute(EndTimeAttr), "Invalid end time found in event message");
+
+			foreach (XmlNode childNode in elem.ChildNodes)
+			{
+				if (string.Compare(childNode.LocalName, PropertyListElem, true) == 0)
+					msg.Add(Property.Parse(childNode));
+			}
+
+			return msg;
+		}
 		
 		public override string ToXmlString()
 		{

@@ -4,6 +4,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Xml;
 
 using Finisar.SQLite;
 
@@ -104,6 +105,20 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 				+ MessageId + "','" + GapCount + "','" 
 				+ EscapeSql(ProcessId) + "','" + GapTime + "')";
 			cmd.ExecuteNonQuery();
+		}
+
+
+		public static GapMessage Parse(XmlElement elem) {
+			GapMessage msg = new GapMessage();
+
+			msg.MessageId = new Guid(elem.GetAttribute(MessageIdAttr));
+			msg.GapCount = int.Parse(elem.GetAttribute(GapCountAttr),
+				NumberFormatInfo.InvariantInfo);
+			msg.GapTime = ParseTime(elem.GetAttribute(GapTimeAttr),
+				"Invalid gap time found in gap message");
+			msg.ProcessId = elem.GetAttribute(ProcessIdAttr);
+
+			return msg;
 		}
 
 

@@ -153,6 +153,22 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 			return messages;
 		}
 
+		/// <summary>
+		/// Reads a time written by ToXmlString; errorMessage names the attribute in the exception.
+		/// </summary>
+		internal static DateTime ParseTime(string value, string errorMessage)
+		{
+			try
+			{
+				return DateTime.ParseExact(value, "yyyy-MM-dd HH:mm:ss:ffffZ",
+					System.Globalization.DateTimeFormatInfo.InvariantInfo).ToUniversalTime();
+			}
+			catch (Exception ex)
+			{
+				throw new ApplicationException(errorMessage, ex);
+			}
+		}
+
 		public abstract string ToXmlString();
 		
 		public static void GetStoredProcParameters(SqlCommand cmd)

@@ -4,6 +4,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Xml;
 
 using Finisar.SQLite;
 
@@ -137,6 +138,37 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 		/// <param name="connection">Database connection to which data should
 		/// be written.</param>
 		public override void InsertData(SQLiteConnection connection) {
+		}
+
+
+		public static SessionMessage Parse(XmlElement elem) {
+			SessionMessage msg = new SessionMessage();
+
+			msg.SessionId = new Guid(elem.GetAttribute(SessionIdAttr));
+			msg.StartTime = ParseTime(elem.GetAttribute(StartTimeAttr),
+				"Invalid start time found in session message");
+			msg.ProcessId = elem.GetAttribute(ProcessIdAttr);
+			// optional attributes stay null when they are absent
+			if (elem.HasAttribute(UserIdAttr)) {
+				msg.UserId = elem.GetAttribute(UserIdAttr);
+			}
+			if (elem.HasAttribute(SubIdAttr)) {
+				msg.SubId = elem.GetAttribute(SubIdAttr);
+			}
+			if (elem.HasAttribute(DescAttr)) {
+				msg.Description = elem.GetAttribute(DescAttr);
+			}
+			if (elem.HasAttribute(ClientIPAttr)) {
+				msg.ClientIPAddress = elem.GetAttribute(ClientIPAttr);
+			}
+
+			foreach (XmlNode childNode in elem.ChildNodes) {
+				if (string.Compare(childNode.LocalName, PropertyListElem, true) == 0) {
+					msg.Add(Property.Parse(childNode));
+				}
+			}
+
+			return msg;
 		}
 
 

@@ -4,6 +4,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Xml;
 
 using Finisar.SQLite;
 
@@ -87,6 +88,17 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 				DateTimeFormatInfo.InvariantInfo) + "' WHERE MessageID = '" 
 				+ MessageId +"'";
 			cmd.ExecuteNonQuery();
+		}
+
+
+		public static SetEndTimeMessage Parse(XmlElement elem) {
+			SetEndTimeMessage msg = new SetEndTimeMessage();
+
+			msg.MessageId = new Guid(elem.GetAttribute(MessageIdAttr));
+			msg.EndTime = ParseTime(elem.GetAttribute(EndTimeAttr),
+				"Invalid end time found in end time message");
+
+			return msg;
 		}
 
 

@@ -4,6 +4,7 @@ using System;
 using System.Data;
 using System.Globalization;
 using System.Data.SqlClient;
+using System.Xml;
 
 using Finisar.SQLite;
 
@@ -86,6 +87,18 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 		/// </summary>
 		public override void InsertData(SQLiteConnection connection) {
 			// Do nothing
+		}
+
+
+		public static TransactionMessage Parse(XmlElement elem) {
+			TransactionMessage msg = new TransactionMessage();
+
+			msg.SessionId = new Guid(elem.GetAttribute(SessionIdAttr));
+			msg.TransactionId = new Guid(elem.GetAttribute(TransactionIdAttr));
+			msg.StartTime = ParseTime(elem.GetAttribute(StartTimeAttr),
+				"Invalid start time found in transaction message");
+
+			return msg;
 		}
 
 		
