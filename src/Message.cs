@@ -154,7 +154,7 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 		}
 
 		/// <summary>
-		/// Reads a time written by ToXmlString; errorMessage names the attribute in the exception.
+		/// Reads a time as ToXmlString writes it; any other text raises ApplicationException(errorMessage).
 		/// </summary>
 		internal static DateTime ParseTime(string value, string errorMessage)
 		{

@@ -10,9 +10,6 @@ namespace Minerex.Financial.Core.Logging.Common
 	{
 		public const string EventSource = "Minerex.Financial.Core.Logging";
 
-		private Utility()
-		{}
-
 		/// <summary>
 		/// Returns the name of the enum value, e.g. "ProcessHostName".
 		/// </summary>
