@@ -98,12 +98,12 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 		public override void InsertData(SQLiteConnection connection) {
 			// Setup to insert into Gaps table
 			SQLiteCommand cmd = connection.CreateCommand();
-			// GapTime is concatenated with its default culture-dependent ToString, unlike the
-			// fixed format used in ToXmlString.
+			// GapTime is stored as text in the same format as the XML.
 			cmd.CommandText = "INSERT INTO Gaps "+
 					"(MessageID, GapCount, ProcessID, GapTime) VALUES ('"
 				+ MessageId + "','" + GapCount + "','" 
-				+ EscapeSql(ProcessId) + "','" + GapTime + "')";
+				+ EscapeSql(ProcessId) + "','" + GapTime.ToString("yyyy-MM-dd HH:mm:ss:ffffZ",
+				DateTimeFormatInfo.InvariantInfo) + "')";
 			cmd.ExecuteNonQuery();
 		}
 

@@ -97,6 +97,7 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 			XmlNodeList messageBlocks = xmlDoc.GetElementsByTagName(MessageBlockElem);
 			
 			ArrayList messages = null;
+			string messagesXml = string.Empty;
 			int numMsgsInBlock, seqNumber, value;
 			foreach (XmlNode blockNode in messageBlocks)
 			{
@@ -120,7 +121,7 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 				    if (val != null && val.Length > 0)
 				    {
 					    value = int.Parse(val, NumberFormatInfo.InvariantInfo);
-					    if (value > 0)
+					    if (value >= 0)
 						    seqNumber = value;
 				    }
 				    
@@ -130,13 +131,14 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 					    if (string.Compare(node.LocalName, DataElem, true) == 0)
 					    {
 						    messages = Message.Deserialize(node.ChildNodes);						    
+						    messagesXml = node.InnerXml;
 					    }
 				    }
 				    
 				    // add the block if it has both items we need
 				    if (messages != null && messages.Count > 0 && seqNumber >= 0 && numMsgsInBlock > 0)
 				    {
-					    blockMessages.Add(new MessageBlock(numMsgsInBlock, seqNumber, string.Empty, messages));
+					    blockMessages.Add(new MessageBlock(numMsgsInBlock, seqNumber, messagesXml, messages));
 				    }
 				    else
 				    {

@@ -18,11 +18,15 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 		// msg is byte[]
 		public static int SendNetworkMessage(NetworkStream stream, SocketFlags flags, byte[] message, int msgSize, int seqNo, int numMsgs)
 		{
-			sendBuf.Reset();
-			sendBuf.SetMsgToSend(message, msgSize, seqNo, numMsgs);
-			
-			stream.Write(sendBuf.Buffer, 0, sendBuf.BufferLen);
-			return sendBuf.BufferLen;
+			// the buffer is shared by all senders, so one message is framed and written at a time
+			lock (sendBuf)
+			{
+				sendBuf.Reset();
+				sendBuf.SetMsgToSend(message, msgSize, seqNo, numMsgs);
+				
+				stream.Write(sendBuf.Buffer, 0, sendBuf.BufferLen);
+				return sendBuf.BufferLen;
+			}
 		}
 
 		public static int ReceiveNetworkMessage(Socket socket, SocketFlags flags, ref NetworkMessage msg)

@@ -94,11 +94,11 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 
 			// Set stored procedure parameters
 			cmd.Parameters["@sessionID"].Value = SessionId;
-			cmd.Parameters["@userID"].Value = UserId;
-			cmd.Parameters["@subID"].Value = SubId;
-			cmd.Parameters["@clientIPAddr"].Value = ClientIPAddress;
+			cmd.Parameters["@userID"].Value = (object) UserId ?? DBNull.Value;
+			cmd.Parameters["@subID"].Value = (object) SubId ?? DBNull.Value;
+			cmd.Parameters["@clientIPAddr"].Value = (object) ClientIPAddress ?? DBNull.Value;
 			cmd.Parameters["@processUID"].Value = ProcessId;
-			cmd.Parameters["@description"].Value = Description;
+			cmd.Parameters["@description"].Value = (object) Description ?? DBNull.Value;
 			cmd.Parameters["@startTime"].Value = StartTime;
 			// A session is always inserted as open; the end time is never set by this message.
 			cmd.Parameters["@endTime"].Value = DBNull.Value; 

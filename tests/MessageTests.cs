@@ -51,12 +51,12 @@ namespace Minerex.Financial.Core.Logging.MessageSchema.Tests
 				data.Write(xml, 0, xml.Length);
 			}
 
-			byte[] blockXml = new MessageBlock(written.Length, 7, data.ToArray()).ToXml();
+			byte[] blockXml = new MessageBlock(written.Length, 0, data.ToArray()).ToXml();
 			ArrayList blocks = MessageBlock.Deserialize(blockXml);
 
 			MessageBlock block = (MessageBlock) Assert.Single(blocks);
 			Assert.Equal(written.Length, block.NumMessages);
-			Assert.Equal(7, block.SequenceNumber);
+			Assert.Equal(0, block.SequenceNumber);
 			Assert.Equal(written.Length, block.Messages.Count);
 			for (int i = 0; i < written.Length; i++)
 			{
@@ -72,6 +72,11 @@ namespace Minerex.Financial.Core.Logging.MessageSchema.Tests
 			Assert.Equal(2, ((Property) evt.properties[0]).SeqNum);
 			Assert.Equal("ProcessHostName", ((Property) ((Message) block.Messages[0]).properties[0]).Name);
 			Assert.Null(((SessionMessage) block.Messages[4]).SubId);
+
+			// a block read back writes its messages again
+			MessageBlock again = (MessageBlock) Assert.Single(MessageBlock.Deserialize(block.ToXml()));
+			Assert.Equal(written.Length, again.Messages.Count);
+			Assert.Equal(written[5].ToXmlString(), ((Message) again.Messages[5]).ToXmlString());
 		}
 
 		[Fact]

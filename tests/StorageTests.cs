@@ -84,7 +84,7 @@ namespace Minerex.Financial.Core.Logging.MessageSchema.Tests
 			Assert.Equal("PROC-1\n", Rows(dbFile, "SELECT * FROM Processes"));
 			Assert.Equal("PROC-1|Host|host2\nPROC-1|User|user1\nPROC-1|Version|1.0\n",
 				Rows(dbFile, "SELECT * FROM ProcessProperties ORDER BY Name"));
-			Assert.Equal(gap.MessageId + "|3|PROC-1|" + Start + "\n", Rows(dbFile, "SELECT * FROM Gaps"));
+			Assert.Equal(gap.MessageId + "|3|PROC-1|" + Time(Start) + "\n", Rows(dbFile, "SELECT * FROM Gaps"));
 			File.Delete(dbFile);
 		}
 
