@@ -76,16 +76,14 @@ namespace Minerex.Financial.Core.Logging.MessageSchema.Tests
 			IPEndPoint endPoint = (IPEndPoint) listener.LocalEndpoint;
 			MsgWriter[] writers = { new MsgWriter(endPoint, 65536, 1000), new MsgWriter(endPoint, 65536, 1000) };
 			Socket[] sockets = { listener.AcceptSocket(), listener.AcceptSocket() };
-			Thread[] senders = new Thread[2];
 			for (int w = 0; w < 2; w++)
 			{
 				MsgWriter writer = writers[w];
 				string processId = "PROC-" + w;
-				senders[w] = new Thread(delegate() {
+				new Thread(delegate() {
 					for (int i = 0; i < 20; i++)
 						writer.Send(new MessageBlock(1, i + 1, new ProcessMessage(processId, DateTime.UtcNow).ToXml()).ToXml());
-				});
-				senders[w].Start();
+				}).Start();
 			}
 
 			// each socket gets one writer's blocks, whole and in order
@@ -95,10 +93,7 @@ namespace Minerex.Financial.Core.Logging.MessageSchema.Tests
 				string processId = null;
 				for (int i = 0; i < 20; i++)
 				{
-					NetworkMessage msg = new NetworkMessage();
-					while (!msg.IsReady)
-						MessageTranceiver.ReceiveNetworkMessage(socket, SocketFlags.None, ref msg);
-					MessageBlock block = (MessageBlock) Assert.Single(MessageBlock.Deserialize(msg.Buffer, msg.HeaderSize, msg.MsgBodySize));
+					MessageBlock block = Receive(socket);
 					Assert.Equal(i + 1, block.SequenceNumber);
 					string received = ((ProcessMessage) Assert.Single(block.Messages)).UnivProcessId;
 					Assert.Equal(processId == null ? received : processId, received);
