@@ -105,36 +105,36 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 
 			// Loop through property list to retrieve non-DB specific,
 			// core properties for inserting into database
-			foreach (Property prearr in properties) {
+			foreach (Property prop in properties) {
 				// Insert the properties into the Processes table of
 				// required
-				if (prearr.Name == Utility.ConvertToString(
+				if (prop.Name == Utility.ConvertToString(
 					CoreProperty.ProcessHostName)) {
-					cmd.Parameters["@hostName"].Value = prearr.Value;
+					cmd.Parameters["@hostName"].Value = prop.Value;
 				}
-				else if (prearr.Name == Utility.ConvertToString(
+				else if (prop.Name == Utility.ConvertToString(
 					CoreProperty.ProcessUserName)) {
-					cmd.Parameters["@processUserName"].Value = prearr.Value;
+					cmd.Parameters["@processUserName"].Value = prop.Value;
 				}
-				else if (prearr.Name == Utility.ConvertToString(
+				else if (prop.Name == Utility.ConvertToString(
 					CoreProperty.ProcessName)) {
-					cmd.Parameters["@processName"].Value = prearr.Value;
+					cmd.Parameters["@processName"].Value = prop.Value;
 				}
-				else if (prearr.Name == Utility.ConvertToString(
+				else if (prop.Name == Utility.ConvertToString(
 					CoreProperty.ProcessId)) {
-					cmd.Parameters["@processID"].Value = prearr.Value;
+					cmd.Parameters["@processID"].Value = prop.Value;
 				}
-				else if (prearr.Name == Utility.ConvertToString(
+				else if (prop.Name == Utility.ConvertToString(
 					CoreProperty.ProcessIPAddress)) {
-					cmd.Parameters["@IPAddress"].Value = prearr.Value;
+					cmd.Parameters["@IPAddress"].Value = prop.Value;
 				}
-				else if (prearr.Name == Utility.ConvertToString(
+				else if (prop.Name == Utility.ConvertToString(
 					CoreProperty.ApplicationName)) {
-					cmd.Parameters["@appName"].Value = prearr.Value;
+					cmd.Parameters["@appName"].Value = prop.Value;
 				}
-				else if (prearr.Name == Utility.ConvertToString(
+				else if (prop.Name == Utility.ConvertToString(
 					CoreProperty.ApplicationVersion)) {
-					cmd.Parameters["@appVersion"].Value = prearr.Value;
+					cmd.Parameters["@appVersion"].Value = prop.Value;
 				}
 			}
 			
@@ -155,10 +155,10 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 
 			// Loop through all of the properties in property collection 
 			// and add them to the database
-			foreach (Property prearr in properties) {
-				cmd.Parameters["@name"].Value = prearr.Name;
-				cmd.Parameters["@value"].Value = prearr.Value;
-				cmd.Parameters["@seqNo"].Value = prearr.SeqNum;
+			foreach (Property prop in properties) {
+				cmd.Parameters["@name"].Value = prop.Name;
+				cmd.Parameters["@value"].Value = prop.Value;
+				cmd.Parameters["@seqNo"].Value = prop.SeqNum;
 				cmd.ExecuteNonQuery();
 			}
 		}

@@ -122,10 +122,10 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 
 			// Loop through all of the properties in property collection 
 			// and add them to the database
-			foreach(Property prearr in properties) {
-				cmd.Parameters["@name"].Value = prearr.Name;
-				cmd.Parameters["@value"].Value = prearr.Value;
-				cmd.Parameters["@seqNo"].Value = prearr.SeqNum;
+			foreach(Property prop in properties) {
+				cmd.Parameters["@name"].Value = prop.Name;
+				cmd.Parameters["@value"].Value = prop.Value;
+				cmd.Parameters["@seqNo"].Value = prop.SeqNum;
 				cmd.ExecuteNonQuery();
 			}
 		}
