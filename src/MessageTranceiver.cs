@@ -51,24 +51,24 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 			}
 
 			// number of bytes read so far
-			int numMsgsRead = 0;
+			int numBytesRead = 0;
 
 			// get header and sizes 
 			if (!msg.HasMsgSize)
 			{
-				numMsgsRead += GetSizes(socket, flags, ref msg);
-				avail -= numMsgsRead;
+				numBytesRead += GetSizes(socket, flags, ref msg);
+				avail -= numBytesRead;
 				
 				// in this case we are done, either blocking or not
 				if ((!socket.Blocking && avail < 1) || !msg.HasMsgSize)
-					return numMsgsRead;
+					return numBytesRead;
 			}
 			
 			// add to messages
 			if (msg.HasMsgSize && !msg.IsReady)
-				numMsgsRead += AddToMsgBuf(socket, flags, msg);
+				numBytesRead += AddToMsgBuf(socket, flags, msg);
 			
-			return numMsgsRead;
+			return numBytesRead;
 		}
 		
 		private static int GetSizes(Socket socket, SocketFlags flags, ref NetworkMessage msg)
