@@ -152,7 +152,7 @@ namespace Minerex.Financial.Core.Logging.MessageSchema
 		public void DecodeSizes()
 		{
 			// handle in the next cycle
-			headerSize = (int) buffer[5];
+			headerSize = buffer[5];
 			// get the expected size
 			ExpectedMsgSize = IPAddress.NetworkToHostOrder(System.BitConverter.ToInt32(buffer, 0));
 		}

@@ -87,7 +87,7 @@ namespace Minerex.Financial.Core.Logging.MessageSchema {
 				return;
 			}
 
-			xmlWriter.WriteStartElement("Property");
+			xmlWriter.WriteStartElement(Message.PropertyElem);
 			xmlWriter.WriteAttributeString(NameAttr,
 				Name);
 			xmlWriter.WriteAttributeString(ValueAttr,
